@@ -16,9 +16,9 @@ namespace Brinebex.Bootstrapper
 {
     class Program
     {
-        const string REMOTE_HOST = "https://launcher.brinebex.example";
-        const string CONNECT_DLL = REMOTE_HOST + "/brinebex.dll";
-        const string CONNECT_CRC = REMOTE_HOST + "/brinebex.crc";
+        static readonly string REMOTE_HOST = Environment.GetEnvironmentVariable("BRINEBEX_HOST") ?? "https://launcher.brinebex.example";
+        static readonly string CONNECT_DLL = REMOTE_HOST + "/brinebex.dll";
+        static readonly string CONNECT_CRC = REMOTE_HOST + "/brinebex.crc";
         const string APPDATA_DIR = "Brinebex";
 
         [DllImport("user32")]
@@ -28,7 +28,7 @@ namespace Brinebex.Bootstrapper
         static int Main(string[] args)
         {
             try {
-                if (Environment.OSVersion.Version.Major >= 6) SetProcessDPIAware();
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major >= 6) SetProcessDPIAware();
                 Application.EnableVisualStyles();
 
                 WebClient wc = new WebClient();
