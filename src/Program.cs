@@ -34,8 +34,8 @@ namespace Brinebex.Bootstrapper
                 WebClient wc = new WebClient();
                 wc.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
 
-                string uthDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), APPDATA_DIR);
-                string localDest = Path.Combine(uthDir, Path.GetFileName(CONNECT_DLL));
+                string appDataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), APPDATA_DIR);
+                string localDest = Path.Combine(appDataDir, Path.GetFileName(CONNECT_DLL));
 
                 bool foundLocally = File.Exists(localDest);
                 bool needsUpdate = false;
@@ -68,8 +68,8 @@ namespace Brinebex.Bootstrapper
                     Task updateTask = Task.Factory.StartNew(() => {
                         waitLock.Wait();
                         // update procedure
-                        if (!Directory.Exists(uthDir))
-                            Directory.CreateDirectory(uthDir);
+                        if (!Directory.Exists(appDataDir))
+                            Directory.CreateDirectory(appDataDir);
 
                         using (var dest = new MemoryStream())
                         {
